@@ -62,6 +62,14 @@ namespace NTPClient.Tests
         }
 
         [Fact]
+        public void SetsTheClockThroughTheStandIn()
+        {
+            var run = Run("-s", Server);
+            Assert.Equal(0, run.Code);
+            Assert.Contains("Stand-in clock: time of day set to " + LastLine(run.Out).ToString("HH:mm:ss"), run.Err);
+        }
+
+        [Fact]
         public void HelpPrintsUsageAndExits255()
         {
             var run = Run("--help");

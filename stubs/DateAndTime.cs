@@ -1,0 +1,17 @@
+// Stand-in for the Windows clock: Microsoft.VisualBasic sets the time of day on Windows only,
+// so elsewhere NTPClient builds with this class, which reports the time of day it is given.
+using System;
+
+namespace Microsoft.VisualBasic
+{
+    static class DateAndTime
+    {
+        public static DateTime TimeOfDay
+        {
+            set
+            {
+                Console.Error.WriteLine("Stand-in clock: time of day set to {0:HH:mm:ss.fff}", value);
+            }
+        }
+    }
+}
