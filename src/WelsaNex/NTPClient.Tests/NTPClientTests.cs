@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using WelsaNex;
 using Xunit;
 
@@ -76,6 +77,21 @@ namespace NTPClient.Tests
             Assert.Equal(255, run.Code);
             Assert.Contains("-s  --server   Set NTP server. (Default: 0.pool.ntp.org)", run.Out);
             Assert.Contains("-?  --help     This screen.", run.Out);
+        }
+
+        [Fact]
+        public void ReportsPortInUseAndTimeout()
+        {
+            using (new UdpClient(123))
+            {
+                var taken = Run("-s", Server, "-p");
+                Assert.Contains("The NTP UDP port 123 is already in use.", taken.Out);
+                Assert.Contains("Code: 10048", taken.Out);
+            }
+
+            var silent = Run("-s", "10.123.0.9", "-t", "500", "-p");
+            Assert.Contains("Server connection timed out, please check server name and try again.", silent.Out);
+            Assert.Contains("Code: 10060", silent.Out);
         }
 
         [Fact]

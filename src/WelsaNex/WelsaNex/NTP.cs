@@ -76,16 +76,16 @@ namespace WelsaNex
             }
             catch (SocketException ex)
             {
-                if (ex.NativeErrorCode == 10060)
+                if ((int)ex.SocketErrorCode == 10060)
                 {
                     Console.WriteLine("Server connection timed out, please check server name and try again.\n");
-                    Console.WriteLine("Code: {0}", ex.NativeErrorCode);
+                    Console.WriteLine("Code: {0}", (int)ex.SocketErrorCode);
                     Console.WriteLine("Server: {0}", server);
                 }
-                else if (ex.NativeErrorCode == 10048)
+                else if ((int)ex.SocketErrorCode == 10048)
                 {
                     Console.WriteLine("The NTP UDP port 123 is already in use.\n");
-                    Console.WriteLine("Code: {0}", ex.NativeErrorCode);
+                    Console.WriteLine("Code: {0}", (int)ex.SocketErrorCode);
                     Console.WriteLine("Server: {0}", server);
                 }
                 Console.WriteLine("Error: {0}\n", ex.Message);
