@@ -68,6 +68,12 @@ namespace NTPClient.Tests
             var run = Run("-s", Server);
             Assert.Equal(0, run.Code);
             Assert.Contains("Stand-in clock: time of day set to " + LastLine(run.Out).ToString("HH:mm:ss"), run.Err);
+
+            var utc = Run("-s", Server, "-u");
+            Assert.Equal(0, utc.Code);
+            var local = TimeZoneInfo.ConvertTimeFromUtc(LastLine(utc.Out), TimeZoneInfo.FindSystemTimeZoneById(Zone));
+            Assert.Contains("Stand-in clock: date set to " + local.ToString("yyyy-MM-dd"), utc.Err);
+            Assert.Contains("Stand-in clock: time of day set to " + local.ToString("HH:mm:ss"), utc.Err);
         }
 
         [Fact]

@@ -57,7 +57,10 @@ namespace NTPClient
 
             //Sets system time
             if (setTime)
-                DateAndTime.TimeOfDay = nistTime;
+            {
+                DateAndTime.Today = nistTime.ToLocalTime();
+                DateAndTime.TimeOfDay = nistTime.ToLocalTime();
+            }
 
             Console.WriteLine("{0}", nistTime);
         }
