@@ -76,13 +76,13 @@ namespace WelsaNex
             }
             catch (SocketException ex)
             {
-                if ((int)ex.SocketErrorCode == 10060)
+                if (ex.SocketErrorCode == SocketError.TimedOut)
                 {
                     Console.WriteLine("Server connection timed out, please check server name and try again.\n");
                     Console.WriteLine("Code: {0}", (int)ex.SocketErrorCode);
                     Console.WriteLine("Server: {0}", server);
                 }
-                else if ((int)ex.SocketErrorCode == 10048)
+                else if (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
                     Console.WriteLine("The NTP UDP port 123 is already in use.\n");
                     Console.WriteLine("Code: {0}", (int)ex.SocketErrorCode);
